@@ -1,0 +1,17 @@
+#!/usr/bin/env bash
+# Builds the library and its tests, then runs the tests under Mono.
+set -e
+cd "$(dirname "$0")"
+dotnet build tests/Knx.EibnetIp.Tests -c Release -nologo -v q
+out=tests/Knx.EibnetIp.Tests/bin/Release/net48
+runner=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
+set +e
+mono "$runner" "$out/Knx.EibnetIp.Tests.dll" -noshadow | tee /tmp/knx-test-summary.txt
+rc=${PIPESTATUS[0]}
+set -e
+# The plain closing line, read off the runner's summary.
+sed -nE 's/.*Total: ([0-9]+), Errors: ([0-9]+), Failed: ([0-9]+), Skipped: ([0-9]+).*/\1 \2 \3 \4/p' /tmp/knx-test-summary.txt |
+  while read -r total errors failed skipped; do
+    echo "tests: $((total - errors - failed - skipped)) passed, $((errors + failed)) failed, $skipped skipped"
+  done
+exit "$rc"
