@@ -1,12 +1,12 @@
 #!/usr/bin/env bash
-# Builds the library and its tests, then runs the tests under Mono.
+# Builds everything (build.sh), then runs the tests under Mono.
 set -e
 cd "$(dirname "$0")"
-dotnet build tests/Knx.EibnetIp.Tests -c Release -nologo -v q
+bash build.sh
 out=tests/Knx.EibnetIp.Tests/bin/Release/net48
 runner=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 set +e
-mono "$runner" "$out/Knx.EibnetIp.Tests.dll" -noshadow | tee /tmp/knx-test-summary.txt
+timeout 1200 mono "$runner" "$out/Knx.EibnetIp.Tests.dll" -noshadow | tee /tmp/knx-test-summary.txt
 rc=${PIPESTATUS[0]}
 set -e
 # The plain closing line, read off the runner's summary.

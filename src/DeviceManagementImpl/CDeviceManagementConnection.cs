@@ -166,7 +166,7 @@ namespace Knx.EibnetIp.DeviceManagementImpl
         {
             byte[] PropertyData;
 
-            PropertyData = ReadProperty(byPropertyId, nNumberOfElements, nStartIndex);
+            PropertyData = ReadPropertyData(byPropertyId, nNumberOfElements, nStartIndex);
             if (PropertyData != null && PropertyData.Length == 1)
             {
                 byData = PropertyData[0];

@@ -13,7 +13,7 @@ namespace Knx.EibnetIp.Tests
   {
     private static CIpv4Hpai Hpai(int nPort)
     {
-      return new CIpv4Hpai(IPAddress.Parse("192.0.2.7"), nPort);
+      return new CIpv4Hpai(IPAddress.Parse("127.1.2.3"), nPort);
     }
 
     [Fact]
@@ -24,19 +24,19 @@ namespace Knx.EibnetIp.Tests
       creq.Body.ControlEndpoint = Hpai(0x1234);
       creq.Body.DataEndpoint = new CIpv4Hpai();
       Assert.Equal(new byte[] { 0x06, 0x10, 0x02, 0x05, 0x00, 0x18,
-                                0x08, 0x01, 192, 0, 2, 7, 0x12, 0x34,
+                                0x08, 0x01, 127, 1, 2, 3, 0x12, 0x34,
                                 0x08, 0x01, 0, 0, 0, 0, 0, 0,
                                 0x02, 0x03 }, creq.ToProtocolRep());
 
       CConnectionStateRequest sreq = new CConnectionStateRequest();
       sreq.Body.CommunicationChannelId = 9;
       sreq.Body.ControlEndpoint = Hpai(3671);
-      Assert.Equal(new byte[] { 0x06, 0x10, 0x02, 0x07, 0x00, 0x10, 9, 0, 0x08, 0x01, 192, 0, 2, 7, 0x0E, 0x57 }, sreq.ToProtocolRep());
+      Assert.Equal(new byte[] { 0x06, 0x10, 0x02, 0x07, 0x00, 0x10, 9, 0, 0x08, 0x01, 127, 1, 2, 3, 0x0E, 0x57 }, sreq.ToProtocolRep());
 
       CDisconnectRequest dreq = new CDisconnectRequest();
       dreq.Body.ChannelId = 9;
       dreq.Body.ControlEndpoint = Hpai(3671);
-      Assert.Equal(new byte[] { 0x06, 0x10, 0x02, 0x09, 0x00, 0x10, 9, 0, 0x08, 0x01, 192, 0, 2, 7, 0x0E, 0x57 }, dreq.ToProtocolRep());
+      Assert.Equal(new byte[] { 0x06, 0x10, 0x02, 0x09, 0x00, 0x10, 9, 0, 0x08, 0x01, 127, 1, 2, 3, 0x0E, 0x57 }, dreq.ToProtocolRep());
 
       CSequenceCounter counter = new CSequenceCounter();
       counter.Inc();
@@ -60,19 +60,19 @@ namespace Knx.EibnetIp.Tests
     [Fact]
     public void ConnectResponsesParseWithAndWithoutCrd()
     {
-      byte[] abyTunnel = { 0x06, 0x10, 0x02, 0x06, 0x00, 0x14, 7, 0, 0x08, 0x01, 192, 0, 2, 7, 0x0E, 0x57, 0x04, 0x04, 0x11, 0x05 };
+      byte[] abyTunnel = { 0x06, 0x10, 0x02, 0x06, 0x00, 0x14, 7, 0, 0x08, 0x01, 127, 1, 2, 3, 0x0E, 0x57, 0x04, 0x04, 0x11, 0x05 };
       CEibnetIpMsg msg = new CEibnetIpMsg(abyTunnel);
       Assert.Equal(EibnetIpMsgHeaderVersion.EibnetIpMsgHeaderS06V10, msg.Header.MsgHeaderVersion);
       Assert.Equal(SvcType.ServiceTypeConnectResponse, msg.Header.ServiceType);
       CConnectResponseBody body = (CConnectResponseBody)msg.Body;
       Assert.Equal(7, body.ChannelId);
       Assert.Equal(0, body.Status);
-      Assert.Equal("192.0.2.7:3671", body.DataEndpoint.ToString());
+      Assert.Equal("127.1.2.3:3671", body.DataEndpoint.ToString());
       Assert.Equal(ConnType.ConnTypeTunnelConnection, body.ResponseData.ConnectionType);
       Assert.Equal(0x1105, ((CTunnelingCrd)body.ResponseData).IndAddress);
       Assert.Equal(abyTunnel, msg.ToProtocolRep());
 
-      byte[] abyMgmt = { 0x06, 0x10, 0x02, 0x06, 0x00, 0x12, 8, 0, 0x08, 0x01, 192, 0, 2, 7, 0x0E, 0x57, 0x02, 0x03 };
+      byte[] abyMgmt = { 0x06, 0x10, 0x02, 0x06, 0x00, 0x12, 8, 0, 0x08, 0x01, 127, 1, 2, 3, 0x0E, 0x57, 0x02, 0x03 };
       CConnectResponseBody mgmt = new CConnectResponse(abyMgmt).Body;
       Assert.Equal(ConnType.ConnTypeDeviceMgmtConnection, mgmt.ResponseData.ConnectionType);
       Assert.IsNotType<CTunnelingCrd>(mgmt.ResponseData);
