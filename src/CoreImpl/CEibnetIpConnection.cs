@@ -473,7 +473,7 @@ namespace Knx.EibnetIp.CoreImpl
             {
               Log.InfoLog("(Connect) Aborting: " + e.ToString());
             }
-            throw new EibnetIpConnectException("Connect) Connect failed, aborting config receiver thread and closing sockets",_lastError);
+            throw new EibnetIpConnectException("Connect) Connect failed, aborting config receiver thread and closing sockets",(byte)m_nConnectResponseStatus);
           }
           else
           {

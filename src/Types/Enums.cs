@@ -84,12 +84,26 @@ namespace Knx.EibnetIp.Types
 
   public class EibnetIpConnectException : KnxIpException
   {
+    private byte m_byStatus;
+
     public EibnetIpConnectException(string sMessage) : base(sMessage)
     {
     }
 
     public EibnetIpConnectException(string sMessage, byte byStatus) : base(sMessage)
     {
+      m_byStatus = byStatus;
+    }
+
+    /// <summary>
+    /// The status of the device's answer, such as a CONNECT_RESPONSE's; 0 where there was none.
+    /// </summary>
+    public byte Status
+    {
+      get
+      {
+        return m_byStatus;
+      }
     }
   }
 }

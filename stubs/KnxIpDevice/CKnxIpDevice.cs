@@ -26,6 +26,7 @@ namespace KnxIpDevice
     private const byte E_NO_ERROR = 0x00;
     private const byte E_CONNECTION_ID = 0x21;
     private const byte E_CONNECTION_TYPE = 0x22;
+    private const byte E_NO_MORE_CONNECTIONS = 0x24;
     private const byte M_PROPREAD_REQ = 0xFC;
     private const byte M_PROPREAD_CON = 0xFB;
     private const byte M_PROPWRITE_REQ = 0xF6;
@@ -63,13 +64,20 @@ namespace KnxIpDevice
     private Dictionary<byte, CChannel> m_Channels = new Dictionary<byte, CChannel>();
     private Dictionary<byte, CProperty> m_Properties = new Dictionary<byte, CProperty>();
     private byte m_byLastChannelId;
+    private int m_nMaxChannels;
     private volatile bool m_bStopped;
 
-    /// <summary>
-    /// Binds the socket; port 0 takes a free one (see EndPoint).
-    /// </summary>
-    public CKnxIpDevice(IPAddress address, int nPort)
+    public CKnxIpDevice(IPAddress address, int nPort) : this(address, nPort, 8)
     {
+    }
+
+    /// <summary>
+    /// Binds the socket; port 0 takes a free one (see EndPoint). A connect beyond nMaxChannels
+    /// open channels is refused.
+    /// </summary>
+    public CKnxIpDevice(IPAddress address, int nPort, int nMaxChannels)
+    {
+      m_nMaxChannels = nMaxChannels;
       m_Socket = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
       m_Socket.Bind(new IPEndPoint(address, nPort));
       byte[] abyAddress = address.GetAddressBytes();
@@ -105,9 +113,18 @@ namespace KnxIpDevice
       m_ReceiveThread.Start();
     }
 
+    /// <summary>
+    /// Sends each client it holds a DISCONNECT_REQUEST, then closes.
+    /// </summary>
     public void Stop()
     {
-      m_bStopped = true;
+      lock (m_Channels)
+      {
+        foreach (CChannel channel in m_Channels.Values)
+          Send(DISCONNECT_REQUEST, channel.m_ControlEP, Join(new byte[] { channel.m_byId, 0 }, ControlHpai()));
+        m_Channels.Clear();
+        m_bStopped = true;
+      }
       m_Socket.Close();
       m_ReceiveThread.Join();
     }
@@ -203,6 +220,11 @@ namespace KnxIpDevice
         Send(CONNECT_RESPONSE, controlEP, 0, E_CONNECTION_TYPE);
         return;
       }
+      if (m_Channels.Count >= m_nMaxChannels)
+      {
+        Send(CONNECT_RESPONSE, controlEP, 0, E_NO_MORE_CONNECTIONS);
+        return;
+      }
       CChannel channel = new CChannel();
       do
       {
@@ -213,10 +235,16 @@ namespace KnxIpDevice
       channel.m_DataEP = Endpoint(abyFrame, 14, source);
       m_Channels[channel.m_byId] = channel;
 
+      Send(CONNECT_RESPONSE, controlEP, Join(new byte[] { channel.m_byId, E_NO_ERROR }, ControlHpai(), new byte[] { 2, byType }));
+    }
+
+    /// <summary>
+    /// The device's own endpoint, for control and data alike.
+    /// </summary>
+    private byte[] ControlHpai()
+    {
       byte[] abyAddress = EndPoint.Address.GetAddressBytes();
-      Send(CONNECT_RESPONSE, controlEP, channel.m_byId, E_NO_ERROR,
-           8, 1, abyAddress[0], abyAddress[1], abyAddress[2], abyAddress[3], (byte)(EndPoint.Port >> 8), (byte)EndPoint.Port,
-           2, byType);
+      return new byte[] { 8, 1, abyAddress[0], abyAddress[1], abyAddress[2], abyAddress[3], (byte)(EndPoint.Port >> 8), (byte)EndPoint.Port };
     }
 
     /// <summary>
@@ -322,6 +350,14 @@ namespace KnxIpDevice
       Send(DEVICE_CONFIGURATION_REQUEST, channel.m_DataEP, abyBody);
     }
     #endregion
+
+    private static byte[] Join(params byte[][] aParts)
+    {
+      List<byte> joined = new List<byte>();
+      foreach (byte[] abyPart in aParts)
+        joined.AddRange(abyPart);
+      return joined.ToArray();
+    }
 
     private void Send(ushort usService, IPEndPoint target, params byte[] abyBody)
     {

@@ -16,15 +16,15 @@ using Xunit;
 namespace Knx.EibnetIp.Tests
 {
   /// <summary>
-  /// The device-management jobs against the stand-in device on loopback.
+  /// Each test gets its own stand-in device on loopback, stopped when the test ends.
   /// </summary>
-  public class DeviceManagementTests : IDisposable
+  public class DeviceTestBase : IDisposable
   {
-    private CKnxIpDevice m_Device = new CKnxIpDevice(IPAddress.Loopback, 0);
-    private ManualResetEvent m_Disconnected = new ManualResetEvent(false);
-    private CEibnetIpConnection.ConnectionState m_DisconnectState;
+    protected CKnxIpDevice m_Device = new CKnxIpDevice(IPAddress.Loopback, 0);
+    protected ManualResetEvent m_Disconnected = new ManualResetEvent(false);
+    protected CEibnetIpConnection.ConnectionState m_DisconnectState;
 
-    public DeviceManagementTests()
+    public DeviceTestBase()
     {
       m_Device.Start();
     }
@@ -34,7 +34,7 @@ namespace Knx.EibnetIp.Tests
       m_Device.Stop();
     }
 
-    private CIpv4Hpai DeviceEP
+    protected CIpv4Hpai DeviceEP
     {
       get
       {
@@ -42,7 +42,7 @@ namespace Knx.EibnetIp.Tests
       }
     }
 
-    private void OnDisconnect(CEibnetIpConnection Source, CEibnetIpConnection.ConnectionState ConnState)
+    protected void OnDisconnect(CEibnetIpConnection Source, CEibnetIpConnection.ConnectionState ConnState)
     {
       m_DisconnectState = ConnState;
       m_Disconnected.Set();
@@ -51,12 +51,18 @@ namespace Knx.EibnetIp.Tests
     /// <summary>
     /// Closes a connection that a failed assertion left open, so that its threads end.
     /// </summary>
-    private static void CloseIfOpen(CEibnetIpConnection conn)
+    protected static void CloseIfOpen(CEibnetIpConnection conn)
     {
       if (conn.State == CEibnetIpConnection.ConnectionState.Connected)
         conn.Disconnect();
     }
+  }
 
+  /// <summary>
+  /// The device-management jobs against the stand-in device on loopback.
+  /// </summary>
+  public class DeviceManagementTests : DeviceTestBase
+  {
     private static string Text(byte[] abyData)
     {
       return Encoding.ASCII.GetString(abyData).TrimEnd('\0');
