@@ -219,6 +219,18 @@ namespace Knx.EibnetIp.Types
   }
 
   /// <summary>
+  /// The tunnel CRI: 04 04, the tunnel link layer (02), a reserved 0.
+  /// </summary>
+  public class CTunnelingCri : CCri
+  {
+    private const byte m_byTunnelLinkLayer = 0x02;
+
+    public CTunnelingCri() : base(new byte[] { 4, (byte)ConnType.ConnTypeTunnelConnection, m_byTunnelLinkLayer, 0 })
+    {
+    }
+  }
+
+  /// <summary>
   /// Connection response data. It has the shape of a CRI: length, connection type, type-specific bytes.
   /// </summary>
   public class CCrd : CCri

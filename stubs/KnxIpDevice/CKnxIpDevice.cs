@@ -8,7 +8,7 @@ namespace KnxIpDevice
 {
   /// <summary>
   /// A plain stand-in for a KNXnet/IP device, not a real one: one UDP socket that serves
-  /// device-management connections, with interface object 11 (the KNXnet/IP parameter object)
+  /// device-management and tunnel connections, with interface object 11 (the KNXnet/IP parameter object)
   /// held in memory. Every answer is made from the request and from that store.
   /// </summary>
   public class CKnxIpDevice
@@ -21,8 +21,9 @@ namespace KnxIpDevice
     private const ushort DISCONNECT_REQUEST = 0x0209;
     private const ushort DISCONNECT_RESPONSE = 0x020A;
     private const ushort DEVICE_CONFIGURATION_REQUEST = 0x0310;
-    private const ushort DEVICE_CONFIGURATION_ACK = 0x0311;
+    private const ushort TUNNELING_REQUEST = 0x0420;
     private const byte DEVICE_MGMT_CONNECTION = 0x03;
+    private const byte TUNNEL_CONNECTION = 0x04;
     private const byte E_NO_ERROR = 0x00;
     private const byte E_CONNECTION_ID = 0x21;
     private const byte E_CONNECTION_TYPE = 0x22;
@@ -32,6 +33,8 @@ namespace KnxIpDevice
     private const byte M_PROPWRITE_REQ = 0xF6;
     private const byte M_PROPWRITE_CON = 0xF5;
     private const byte M_RESET_REQ = 0xF1;
+    private const byte L_DATA_REQ = 0x11;
+    private const byte L_DATA_CON = 0x2E;
     private const ushort KNXNETIP_PARAMETER_OBJECT = 11;
     // cEMI error codes of a negative confirmation
     private const byte ERR_TYPE_CONFLICT = 0x08;
@@ -186,12 +189,17 @@ namespace KnxIpDevice
           Send(DISCONNECT_RESPONSE, Endpoint(abyFrame, 8, source), abyFrame[6], m_Channels.Remove(abyFrame[6]) ? E_NO_ERROR : E_CONNECTION_ID);
           break;
         case DEVICE_CONFIGURATION_REQUEST:
+        case TUNNELING_REQUEST:
           if (!m_Channels.TryGetValue(abyFrame[7], out channel))
             break;
-          Send(DEVICE_CONFIGURATION_ACK, channel.m_DataEP, 4, channel.m_byId, abyFrame[8], E_NO_ERROR);
+          // The ACK's service code is the request's plus one.
+          Send((ushort)(usService + 1), channel.m_DataEP, 4, channel.m_byId, abyFrame[8], E_NO_ERROR);
           byte[] abyCemi = new byte[abyFrame.Length - 10];
           Array.Copy(abyFrame, 10, abyCemi, 0, abyCemi.Length);
-          Configure(channel, abyCemi);
+          if (usService == TUNNELING_REQUEST)
+            Tunnel(channel, abyCemi);
+          else
+            Configure(channel, abyCemi);
           break;
       }
     }
@@ -215,7 +223,7 @@ namespace KnxIpDevice
     {
       IPEndPoint controlEP = Endpoint(abyFrame, 6, source);
       byte byType = abyFrame[23];
-      if (byType != DEVICE_MGMT_CONNECTION)
+      if (byType != DEVICE_MGMT_CONNECTION && byType != TUNNEL_CONNECTION)
       {
         Send(CONNECT_RESPONSE, controlEP, 0, E_CONNECTION_TYPE);
         return;
@@ -235,7 +243,14 @@ namespace KnxIpDevice
       channel.m_DataEP = Endpoint(abyFrame, 14, source);
       m_Channels[channel.m_byId] = channel;
 
-      Send(CONNECT_RESPONSE, controlEP, Join(new byte[] { channel.m_byId, E_NO_ERROR }, ControlHpai(), new byte[] { 2, byType }));
+      byte[] abyCrd = { 2, byType };
+      if (byType == TUNNEL_CONNECTION)
+      {
+        // The tunnel's address: the device's own, with the channel id as device number.
+        byte[] abyOwnAddress = m_Properties[52].m_Elements[0];
+        abyCrd = new byte[] { 4, byType, abyOwnAddress[0], channel.m_byId };
+      }
+      Send(CONNECT_RESPONSE, controlEP, Join(new byte[] { channel.m_byId, E_NO_ERROR }, ControlHpai(), abyCrd));
     }
 
     /// <summary>
@@ -341,13 +356,29 @@ namespace KnxIpDevice
       if (byError != 0)
         abyCon[5] &= 0x0F;
       abyData.CopyTo(abyCon, 7);
+      SendOnChannel(channel, DEVICE_CONFIGURATION_REQUEST, abyCon);
+    }
 
-      byte[] abyBody = new byte[4 + abyCon.Length];
-      abyBody[0] = 4;
-      abyBody[1] = channel.m_byId;
-      abyBody[2] = channel.m_bySequenceOut++;
-      abyCon.CopyTo(abyBody, 4);
-      Send(DEVICE_CONFIGURATION_REQUEST, channel.m_DataEP, abyBody);
+    /// <summary>
+    /// Confirms an L_Data.req as if the bus had taken it: the same frame as L_Data.con, its
+    /// confirm flag (bit 0 of ctrl1, after the additional info) clear.
+    /// </summary>
+    private void Tunnel(CChannel channel, byte[] abyCemi)
+    {
+      if (abyCemi.Length < 2 || abyCemi[0] != L_DATA_REQ || abyCemi.Length < 3 + abyCemi[1])
+        return;
+      byte[] abyCon = (byte[])abyCemi.Clone();
+      abyCon[0] = L_DATA_CON;
+      abyCon[2 + abyCon[1]] &= 0xFE;
+      SendOnChannel(channel, TUNNELING_REQUEST, abyCon);
+    }
+
+    /// <summary>
+    /// A request of the device's own on a channel: connection header with its own sequence, cEMI.
+    /// </summary>
+    private void SendOnChannel(CChannel channel, ushort usService, byte[] abyCemi)
+    {
+      Send(usService, channel.m_DataEP, Join(new byte[] { 4, channel.m_byId, channel.m_bySequenceOut++, 0 }, abyCemi));
     }
     #endregion
 
