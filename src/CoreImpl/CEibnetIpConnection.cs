@@ -465,7 +465,8 @@ namespace Knx.EibnetIp.CoreImpl
               m_localConfigSocket.Shutdown(SocketShutdown.Both);
               m_localConfigSocket.Close();
               m_localConfigSocket = null;
-              m_ConfigReceiveThread.Abort();
+              if (!m_ConfigReceiveThread.Join(1000))
+                m_ConfigReceiveThread.Abort();
               m_ConfigReceiveThread.Join();
               CloseSockets();	
             }
@@ -650,15 +651,17 @@ namespace Knx.EibnetIp.CoreImpl
         if(m_ConfigReceiveThread != null)
         {
           Log.InfoLog("(Disconnect) Aborting config receiver thread");
-          // The socket is closed before Abort so that a thread blocked in ReceiveFrom leaves
-          // through ObjectDisposedException.
+          // The socket is closed first so that a thread blocked in ReceiveFrom leaves by itself.
+          // Only one that hasn't left within a second is aborted: under Mono, an abort that meets
+          // a thread on its way out crashes the process.
           if (m_localConfigSocket != null)
           {
             m_localConfigSocket.Shutdown(SocketShutdown.Both);
             m_localConfigSocket.Close();
             m_localConfigSocket = null;
           }
-          m_ConfigReceiveThread.Abort();  
+          if (!m_ConfigReceiveThread.Join(1000))
+            m_ConfigReceiveThread.Abort();  
           m_ConfigReceiveThread.Join();
         }
 
@@ -671,7 +674,8 @@ namespace Knx.EibnetIp.CoreImpl
             m_localDataSocket.Close();
             m_localDataSocket = null;
           }
-          m_DataReceiveThread.Abort();
+          if (!m_DataReceiveThread.Join(1000))
+            m_DataReceiveThread.Abort();
           m_DataReceiveThread.Join();
         }
         
