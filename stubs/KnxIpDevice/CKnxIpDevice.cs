@@ -284,12 +284,10 @@ namespace KnxIpDevice
         Confirm(channel, abyCemi, ERR_VOID_DP, null);
         return;
       }
-      byte[] abyData = new byte[abyCemi.Length - 7];
-      Array.Copy(abyCemi, 7, abyData, 0, abyData.Length);
       if (abyCemi[0] == M_PROPREAD_REQ)
         Read(channel, abyCemi, property, nCount, nStart);
       else
-        Write(channel, abyCemi, property, nCount, nStart, abyData);
+        Write(channel, abyCemi, property, nCount, nStart);
     }
 
     private void Read(CChannel channel, byte[] abyCemi, CProperty property, int nCount, int nStart)
@@ -313,8 +311,10 @@ namespace KnxIpDevice
     /// <summary>
     /// Writing element 0 sets the count; writing past the end makes the property longer.
     /// </summary>
-    private void Write(CChannel channel, byte[] abyCemi, CProperty property, int nCount, int nStart, byte[] abyData)
+    private void Write(CChannel channel, byte[] abyCemi, CProperty property, int nCount, int nStart)
     {
+      byte[] abyData = new byte[abyCemi.Length - 7];
+      Array.Copy(abyCemi, 7, abyData, 0, abyData.Length);
       if (nStart == 0 && nCount == 1 && abyData.Length == 2)
       {
         int nNewCount = (abyData[0] << 8) | abyData[1];
