@@ -462,7 +462,6 @@ namespace Knx.EibnetIp.CoreImpl
           {
             try
             {
-              m_localConfigSocket.Shutdown(SocketShutdown.Both);
               m_localConfigSocket.Close();
               m_localConfigSocket = null;
               if (!m_ConfigReceiveThread.Join(1000))
@@ -656,7 +655,6 @@ namespace Knx.EibnetIp.CoreImpl
           // a thread on its way out crashes the process.
           if (m_localConfigSocket != null)
           {
-            m_localConfigSocket.Shutdown(SocketShutdown.Both);
             m_localConfigSocket.Close();
             m_localConfigSocket = null;
           }
@@ -670,7 +668,6 @@ namespace Knx.EibnetIp.CoreImpl
           Log.InfoLog("(Disconnect) Aborting data receiver thread");
           if (m_localDataSocket != null)
           {
-            m_localDataSocket.Shutdown(SocketShutdown.Both);
             m_localDataSocket.Close();
             m_localDataSocket = null;
           }
@@ -712,13 +709,11 @@ namespace Knx.EibnetIp.CoreImpl
     {
       if(m_localConfigSocket != null)
       {
-        m_localConfigSocket.Shutdown(SocketShutdown.Both);
         m_localConfigSocket.Close();
         m_localConfigSocket = null;
       }
       if(m_localDataSocket != null)
       {
-        m_localDataSocket.Shutdown(SocketShutdown.Both);
         m_localDataSocket.Close();
         m_localDataSocket = null;
       }

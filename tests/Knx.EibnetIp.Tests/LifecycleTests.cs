@@ -96,8 +96,10 @@ namespace Knx.EibnetIp.Tests
     {
       CKnxIpDevice oneChannel = new CKnxIpDevice(IPAddress.Loopback, 0, 1);
       oneChannel.Start();
-      Socket silent = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-      silent.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+      Socket closed = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+      closed.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+      int nClosedPort = ((IPEndPoint)closed.LocalEndPoint).Port;
+      closed.Close();
       CIpv4Hpai oneChannelEP = new CIpv4Hpai(IPAddress.Loopback, oneChannel.EndPoint.Port);
       CDeviceManagementConnection first = new CDeviceManagementConnection(IPAddress.Loopback, oneChannelEP);
       try
@@ -106,15 +108,34 @@ namespace Knx.EibnetIp.Tests
         EibnetIpConnectException refused = Assert.Throws<EibnetIpConnectException>(delegate { new CDeviceManagementConnection(IPAddress.Loopback, oneChannelEP).Connect(); });
         Assert.Equal(0x24, refused.Status);
 
-        CDeviceManagementConnection unanswered = new CDeviceManagementConnection(IPAddress.Loopback, new CIpv4Hpai(IPAddress.Loopback, ((IPEndPoint)silent.LocalEndPoint).Port));
+        CDeviceManagementConnection unanswered = new CDeviceManagementConnection(IPAddress.Loopback, new CIpv4Hpai(IPAddress.Loopback, nClosedPort));
         Assert.Throws<EibnetIpConnectException>(delegate { unanswered.Connect(); });
         Assert.Equal(CEibnetIpConnection.ConnectionState.Disconnected, unanswered.State);
+        Assert.Null(unanswered.LocalConfigSocket);
+        Assert.Null(unanswered.LocalDataSocket);
       }
       finally
       {
         CloseIfOpen(first);
         oneChannel.Stop();
-        silent.Close();
+      }
+    }
+
+    [Fact]
+    public void DisconnectFromADeviceThatWentAwayReturns()
+    {
+      CDeviceManagementConnection conn = new CDeviceManagementConnection(IPAddress.Loopback, DeviceEP);
+      conn.Connect();
+      try
+      {
+        conn.ResetDevice();
+        m_Device.Stop();
+        conn.Disconnect();
+        Assert.Equal(CEibnetIpConnection.ConnectionState.Disconnected, conn.State);
+      }
+      finally
+      {
+        CloseIfOpen(conn);
       }
     }
 
