@@ -150,7 +150,7 @@ namespace Knx.EibnetIp.CoreImpl
 
     #region Member variables
     public bool m_bDontAck;
-    protected IPAddress m_LocalInterfaceAddress = new IPAddress(0);
+    protected IPAddress m_LocalInterfaceAddress;
 
     protected CIpv4Hpai m_localConfigEP;
     protected CIpv4Hpai m_localDataEP;
@@ -361,6 +361,7 @@ namespace Knx.EibnetIp.CoreImpl
         {
           m_LastConnectResponseBody = null;
           m_LastDisconnectResponseBody = null;
+          m_nConnectResponseStatus = 0;
           m_SequenceCounterOut.Reset();
           m_SequenceCounterIn.Reset();
           m_byCommunicationChannelId = 0;
@@ -512,6 +513,8 @@ namespace Knx.EibnetIp.CoreImpl
         catch(Exception ex)
         {
           Log.ErrorLog("(Connect) Error: " + ex.ToString());
+          // Closing the sockets also ends a config receive thread that was already started.
+          CloseSockets();
           throw ex;
         }
       }
@@ -602,14 +605,15 @@ namespace Knx.EibnetIp.CoreImpl
             if(Log.IsInfoLogEnabled())
               Log.InfoLog("(Disconnect) Transmitting disconnect request: " + CBufferConvert.ToString(abyBuffer));
             m_localConfigSocket.Send(abyBuffer);
-            // Cleared as soon as the request is out, so the teardown below runs even if no
-            // response arrives.
+            // Cleared as soon as the request is out, or when it cannot be sent, so the teardown
+            // below runs even if no response arrives.
             m_bConnected = false;
             bResult=true;
           }
           catch(SocketException sex)
           {
             Log.ErrorLog("(Disconnect) Socket exception trying to transmit disconnect request: " + sex.ToString());
+            m_bConnected = false;
             bResult=false;
           }
           if(bResult)
@@ -856,7 +860,9 @@ namespace Knx.EibnetIp.CoreImpl
                     if (!bPortAssigned)
                     {
                       m_remoteDataIPEP = new IPEndPoint(m_remoteDataEP.IpAddress, m_remoteDataEP.PortNumber);
-                      this.m_localDataSocket.Connect(m_remoteDataIPEP);
+                      // In NAT mode the data traffic goes over the config socket.
+                      if (!this.m_bNatMode)
+                        this.m_localDataSocket.Connect(m_remoteDataIPEP);
                     }
                     else
                       m_remoteDataIPEP = m_remoteConfigIPEP;
@@ -970,8 +976,8 @@ namespace Knx.EibnetIp.CoreImpl
     #region GetEibnetIpMsgFromRawDataAndCheckHeader
     /// <summary>
     /// Copies the datagram and parses it. Returns null, leaving svctype unchanged, when the header
-    /// is not the supported version, or, while logging is enabled, when parsing throws. With
-    /// logging disabled, a parse error propagates to the receive loop, which ends that thread.
+    /// is not the supported version or when parsing throws; the parse error is logged only while
+    /// logging is enabled.
     /// </summary>
     private CEibnetIpMsg GetEibnetIpMsgFromRawDataAndCheckHeader(int nReceived, byte[] rawbuffer, ref SvcType svctype)
     {
@@ -995,7 +1001,15 @@ namespace Knx.EibnetIp.CoreImpl
         }
       }
       else
-        incomingMsg = new CEibnetIpMsg(buffer);
+      {
+        try
+        {
+          incomingMsg = new CEibnetIpMsg(buffer);
+        }
+        catch(Exception)
+        {
+        }
+      }
 
       if(incomingMsg != null)
       {
@@ -1113,7 +1127,7 @@ namespace Knx.EibnetIp.CoreImpl
               bAddToBuffer = true;
               m_SequenceCounterIn.Inc();
             }
-            else if(tunnelreqbody.ConnectionHeader.SequenceCounter.Value == m_SequenceCounterIn.Value -1)
+            else if(tunnelreqbody.ConnectionHeader.SequenceCounter.Value == (byte)(m_SequenceCounterIn.Value - 1))
             {
               Log.ErrorLog("(DataReceiveThread) Telegram is ACKed and discarded, as sequence counter is too small by 1");
               bAck = true;
@@ -1224,7 +1238,7 @@ namespace Knx.EibnetIp.CoreImpl
               bAddToBuffer = true;
               m_SequenceCounterIn.Inc();
             }
-            else if(devConfReqBody.ConnectionHeader.SequenceCounter.Value == m_SequenceCounterIn.Value -1)
+            else if(devConfReqBody.ConnectionHeader.SequenceCounter.Value == (byte)(m_SequenceCounterIn.Value - 1))
             {
               bAck = true;
             }
@@ -1403,6 +1417,8 @@ namespace Knx.EibnetIp.CoreImpl
               cDevCfgReq.Body.cEmiData.Data = abyData;
 
               bool bRetCode2 = false;
+              // An ACK that came too late for an earlier request must not count for this one.
+              this.m_ServiceAckEvent.Reset();
               // Device management tries up to 4 sends, each waiting
               // DEVICE_CONFIGURATION_REQUEST_TIMEOUT. If all fail, the counter stays unchanged and
               // no heartbeat is triggered.
@@ -1426,12 +1442,12 @@ namespace Knx.EibnetIp.CoreImpl
               break;
           }
  
-          // Released only on the normal path; an exception leaves the mutex owned by the calling
-          // thread.
+          // Released here on the normal path, and in the catch below on an exception.
           m_SendDataMutex.ReleaseMutex();
         }
         catch(Exception ex)
         {
+          m_SendDataMutex.ReleaseMutex();
           Log.ErrorLog("(Write) Unexpected exception: " + ex.ToString());
           throw new System.ApplicationException("Error writing on EIBnet/IP data channel",ex);
         }

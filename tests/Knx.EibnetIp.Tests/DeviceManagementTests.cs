@@ -146,6 +146,16 @@ namespace Knx.EibnetIp.Tests
         Assert.Equal(0xF5, con.Data[0]);
         Assert.Equal(1, con.NoE);
         Assert.Equal(new byte[] { 255, 255, 0, 0 }, dm.Connection.ReadPropertyData((byte)KnxPropertyId.PID_SUBNET_MASK, 1, 1));
+
+        // A write that the socket refuses, as too long for a datagram, leaves the connection to
+        // other threads.
+        Assert.Throws<ApplicationException>(delegate { dm.Connection.WriteProperty((byte)KnxPropertyId.PID_FRIENDLY_NAME, 1, 1, new byte[70000]); });
+        byte[] abyTtl = null;
+        Thread other = new Thread(delegate() { abyTtl = dm.Connection.ReadPropertyData((byte)KnxPropertyId.PID_TTL, 1, 1); });
+        other.IsBackground = true;
+        other.Start();
+        Assert.True(other.Join(5000));
+        Assert.Equal(new byte[] { 32 }, abyTtl);
       }
       finally
       {

@@ -75,7 +75,7 @@ namespace Knx.EibnetIp.Tests
       forced.TestMode = CEibnetIpConnection.TestModeTypes.SendNullHpaiAlsoIfNatNotEnabled;
       try
       {
-        foreach (CDeviceManagementConnection conn in new CDeviceManagementConnection[] { nat, forced })
+        foreach (CDeviceManagementConnection conn in new CDeviceManagementConnection[] { nat, forced, nat })
         {
           conn.Connect();
           Assert.Equal(0, conn.LocalConfigEP.PortNumber);
@@ -102,17 +102,20 @@ namespace Knx.EibnetIp.Tests
       closed.Close();
       CIpv4Hpai oneChannelEP = new CIpv4Hpai(IPAddress.Loopback, oneChannel.EndPoint.Port);
       CDeviceManagementConnection first = new CDeviceManagementConnection(IPAddress.Loopback, oneChannelEP);
+      CDeviceManagementConnection second = new CDeviceManagementConnection(IPAddress.Loopback, oneChannelEP);
       try
       {
         first.Connect();
-        EibnetIpConnectException refused = Assert.Throws<EibnetIpConnectException>(delegate { new CDeviceManagementConnection(IPAddress.Loopback, oneChannelEP).Connect(); });
+        EibnetIpConnectException refused = Assert.Throws<EibnetIpConnectException>(delegate { second.Connect(); });
         Assert.Equal(0x24, refused.Status);
 
-        CDeviceManagementConnection unanswered = new CDeviceManagementConnection(IPAddress.Loopback, new CIpv4Hpai(IPAddress.Loopback, nClosedPort));
-        Assert.Throws<EibnetIpConnectException>(delegate { unanswered.Connect(); });
-        Assert.Equal(CEibnetIpConnection.ConnectionState.Disconnected, unanswered.State);
-        Assert.Null(unanswered.LocalConfigSocket);
-        Assert.Null(unanswered.LocalDataSocket);
+        // The same connection, now unanswered, does not report the earlier refusal.
+        second.ConfigEP = new CIpv4Hpai(IPAddress.Loopback, nClosedPort);
+        EibnetIpConnectException unanswered = Assert.Throws<EibnetIpConnectException>(delegate { second.Connect(); });
+        Assert.Equal(0, unanswered.Status);
+        Assert.Equal(CEibnetIpConnection.ConnectionState.Disconnected, second.State);
+        Assert.Null(second.LocalConfigSocket);
+        Assert.Null(second.LocalDataSocket);
       }
       finally
       {
@@ -138,6 +141,82 @@ namespace Knx.EibnetIp.Tests
         CloseIfOpen(conn);
       }
     }
+
+    #region A device played by the test
+    private Socket m_Played = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+
+    /// <summary>
+    /// Connects to a socket of the test's own, which answers the connect request with channel 1
+    /// and its own endpoint for data, and later sends what the stand-in device never would.
+    /// </summary>
+    private CDeviceManagementConnection ConnectToPlayedDevice()
+    {
+      m_Played.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+      m_Played.ReceiveTimeout = 5000;
+      int nPort = ((IPEndPoint)m_Played.LocalEndPoint).Port;
+      Thread answer = new Thread(delegate()
+      {
+        EndPoint ep = new IPEndPoint(IPAddress.Any, 0);
+        m_Played.ReceiveFrom(new byte[64], ref ep);
+        m_Played.SendTo(new byte[] { 6, 0x10, 0x02, 0x06, 0, 18, 1, 0, 8, 1, 127, 0, 0, 1, (byte)(nPort >> 8), (byte)nPort, 2, 3 }, ep);
+      });
+      answer.Start();
+      CDeviceManagementConnection conn = new CDeviceManagementConnection(IPAddress.Loopback, new CIpv4Hpai(IPAddress.Loopback, nPort));
+      conn.OnDisconnect += new CEibnetIpConnection.DisconnectHandler(OnDisconnect);
+      conn.Connect();
+      answer.Join();
+      return conn;
+    }
+
+    /// <summary>
+    /// Sends an M_PropRead.con of PID_TTL on channel 1 and returns the connection's answer.
+    /// </summary>
+    private byte[] SendPropReadCon(CDeviceManagementConnection conn, byte bySequence)
+    {
+      m_Played.SendTo(new byte[] { 6, 0x10, 0x03, 0x10, 0, 18, 4, 1, bySequence, 0, 0xFB, 0, 11, 1, 67, 0x10, 1, 16 }, conn.LocalDataSocket.LocalEndPoint);
+      byte[] abyBuffer = new byte[64];
+      return Slice(abyBuffer, 0, m_Played.Receive(abyBuffer));
+    }
+
+    [Fact]
+    public void MalformedDatagramsLeaveBothReceiversRunning()
+    {
+      CDeviceManagementConnection conn = ConnectToPlayedDevice();
+      try
+      {
+        m_Played.SendTo(new byte[] { 6 }, conn.LocalConfigSocket.LocalEndPoint);
+        m_Played.SendTo(new byte[] { 6 }, conn.LocalDataSocket.LocalEndPoint);
+        Assert.Equal(new byte[] { 6, 0x10, 0x03, 0x11, 0, 10, 4, 1, 0, 0 }, SendPropReadCon(conn, 0));
+        m_Played.SendTo(new byte[] { 6, 0x10, 0x02, 0x09, 0, 16, 1, 0, 8, 1, 0, 0, 0, 0, 0, 0 }, conn.LocalConfigSocket.LocalEndPoint);
+        Assert.True(m_Disconnected.WaitOne(5000));
+        Assert.Equal(CEibnetIpConnection.ConnectionState.ServerDisconnected, m_DisconnectState);
+      }
+      finally
+      {
+        CloseIfOpen(conn);
+        m_Played.Close();
+      }
+    }
+
+    [Fact]
+    public void ARepeatedTelegramIsAckedAlsoWhereTheSequenceWraps()
+    {
+      CDeviceManagementConnection conn = ConnectToPlayedDevice();
+      try
+      {
+        for (int i = 0; i <= 256; i++)
+        {
+          byte bySequence = (byte)Math.Min(i, 255);
+          Assert.Equal(new byte[] { 6, 0x10, 0x03, 0x11, 0, 10, 4, 1, bySequence, 0 }, SendPropReadCon(conn, bySequence));
+        }
+      }
+      finally
+      {
+        CloseIfOpen(conn);
+        m_Played.Close();
+      }
+    }
+    #endregion
 
     [Fact]
     public void WriteOnAnUnconnectedConnectionThrows()
