@@ -121,6 +121,9 @@ namespace Knx.EibnetIp.DeviceManagementImpl
                         // Addresses are at indexes 1..count and are read one request per element,
                         // so a long list needs as many round trips.
                         byte[] result_addr = Connection.ReadProperty(Convert.ToUInt16(IType), Convert.ToByte(PID_Type), 1, i + 1);// read addresses
+                        // An address that cannot be read stays null in the list.
+                        if (result_addr == null)
+                            continue;
                         cEmiTelegram cemi_addr = new cEmiTelegram(result_addr.Length);
                         cemi_addr.Data = result_addr;                        
                         ret[i] = new Knx.EibnetIp.Types.IndivAddr();

@@ -92,12 +92,13 @@ namespace Knx.EibnetIp.DeviceManagementImpl
         }
 
         /// <summary>
-        /// This constructor does not call Initialize, so no CRI is created and no reply handler is
-        /// attached; requests made on this instance get no reply through the event and time out.
+        /// No remote endpoint is set here, so the endpoint must be assigned before the connection
+        /// is used.
         /// </summary>
         public CDeviceManagementConnection(IPAddress LocalInterfaceAddressParam)
         {
             LocalInterfaceAddress = LocalInterfaceAddressParam;
+            Initialize();
         }
 
         public byte[] ReadProperty(byte byPropertyId, int nNumberOfElements, int nStartIndex)

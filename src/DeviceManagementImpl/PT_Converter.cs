@@ -18,6 +18,7 @@ namespace Knx.EibnetIp.DeviceManagementImpl
 
         public override object ConvertFrom(ITypeDescriptorContext context, CultureInfo culture, object value)
         {
+            if (value is uint) return value;
             return base.ConvertFrom(context, culture, value);
         }
 

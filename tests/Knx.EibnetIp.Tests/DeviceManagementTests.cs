@@ -79,15 +79,21 @@ namespace Knx.EibnetIp.Tests
       CDeviceManagementConnection packed = new CDeviceManagementConnection((uint)IpFam.v4(IPAddress.Loopback), (ushort)DeviceEP.PortNumber);
       CDeviceManagementConnection plain = new CDeviceManagementConnection();
       plain.SetIPAddressAndPort("127.0.0.1", DeviceEP.PortNumber.ToString());
-      CDeviceManagementConnection[] conns = { dms[0].Connection, dms[1].Connection, dms[2].Connection, dms[3].Connection, packed, plain };
+      CDeviceManagementConnection local = new CDeviceManagementConnection(IPAddress.Loopback);
+      local.ConfigEP = DeviceEP;
+      CDeviceManagementConnection[] conns = { dms[0].Connection, dms[1].Connection, dms[2].Connection, dms[3].Connection, packed, plain, local };
       try
       {
         foreach (CDeviceManagement dm in dms)
           dm.Open();
         packed.Connect();
         plain.Connect();
+        local.Connect();
         foreach (CDeviceManagementConnection conn in conns)
+        {
           Assert.Equal(CEibnetIpConnection.ConnectionState.Connected, conn.State);
+          Assert.Equal(new byte[] { 16 }, conn.ReadPropertyData((byte)KnxPropertyId.PID_TTL, 1, 1));
+        }
       }
       finally
       {
@@ -176,11 +182,27 @@ namespace Knx.EibnetIp.Tests
         Assert.Equal(0x11F1, addrs[0].Address);
         Assert.Equal(0x11F2, addrs[1].Address);
         Assert.Equal(0x11F3, addrs[2].Address);
+
+        // An address whose read goes unanswered stays null; the others are still read.
+        dm.Connection.OnPreTransmitConfigRawData += new CEibnetIpConnection.PreTransmitConfigRawDataHandler(LoseSecondAddressRead);
+        addrs = dm.GetAdditionalIndividualAddresses();
+        Assert.Equal(0x11F1, addrs[0].Address);
+        Assert.Null(addrs[1]);
+        Assert.Equal(0x11F3, addrs[2].Address);
       }
       finally
       {
         dm.Close();
       }
+    }
+
+    /// <summary>
+    /// Turns the read of the second additional address into a service the device ignores.
+    /// </summary>
+    private static void LoseSecondAddressRead(CEibnetIpConnection Source, ref byte[] abyData)
+    {
+      if (abyData[3] == 0x10 && abyData[14] == (byte)KnxPropertyId.PID_ADDITIONAL_INDIVIDUAL_ADDRESSES && abyData[16] == 2)
+        abyData[10] = 0;
     }
 
     [Fact]

@@ -34,6 +34,7 @@ namespace Knx.EibnetIp.Tests
       Assert.True(converter.CanConvertFrom(null, typeof(uint)));
       object value = 0xC0A80001u;
       Assert.Same(value, converter.ConvertTo(null, null, value, typeof(uint)));
+      Assert.Same(value, converter.ConvertFrom(null, null, value));
     }
   }
 }
