@@ -143,7 +143,7 @@ namespace Knx.EibnetIp.Tests
     }
 
     #region A device played by the test
-    private Socket m_Played = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+    private Socket m_Played;
 
     /// <summary>
     /// Connects to a socket of the test's own, which answers the connect request with channel 1
@@ -151,6 +151,7 @@ namespace Knx.EibnetIp.Tests
     /// </summary>
     private CDeviceManagementConnection ConnectToPlayedDevice()
     {
+      m_Played = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
       m_Played.Bind(new IPEndPoint(IPAddress.Loopback, 0));
       m_Played.ReceiveTimeout = 5000;
       int nPort = ((IPEndPoint)m_Played.LocalEndPoint).Port;
