@@ -32,17 +32,4 @@ namespace Knx.Auxiliary
       return BitConverter.ToString(abyData).Replace('-', ' ');
     }
   }
-
-  public class IpFam
-  {
-    /// <summary>
-    /// The IPv4 address as the long that new IPAddress(long) takes back: the first byte of the
-    /// address is the lowest byte of the number.
-    /// </summary>
-    public static long v4(IPAddress address)
-    {
-      byte[] abyAddr = address.GetAddressBytes();
-      return (uint)(abyAddr[0] | (abyAddr[1] << 8) | (abyAddr[2] << 16) | (abyAddr[3] << 24));
-    }
-  }
 }

@@ -1603,7 +1603,7 @@ namespace Knx.EibnetIp.CoreImpl
     {
       get
       {
-        return IpFam.v4(m_remoteConfigEP.IpAddress);
+        return m_remoteConfigEP.IpAddress.Address;
       }
       set
       {
@@ -1636,7 +1636,7 @@ namespace Knx.EibnetIp.CoreImpl
     {
       get
       {
-        return IpFam.v4(m_remoteDataEP.IpAddress);
+        return m_remoteDataEP.IpAddress.Address;
       }
       set
       {

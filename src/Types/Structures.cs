@@ -31,7 +31,7 @@ namespace Knx.EibnetIp.Types
     }
 
     /// <summary>
-    /// nIpAddress is packed as new IPAddress(long) takes it (see IpFam.v4).
+    /// nIpAddress is packed as new IPAddress(long) takes it (see IPAddress.Address).
     /// </summary>
     public CIpv4Hpai(uint nIpAddress, ushort nPort)
     {

@@ -76,7 +76,7 @@ namespace Knx.EibnetIp.Tests
         new CDeviceManagement(DeviceEP),
         new CDeviceManagement(IPAddress.Loopback, new DeviceInfo(DeviceEP)),
         new CDeviceManagement(IPAddress.Loopback, DeviceEP) };
-      CDeviceManagementConnection packed = new CDeviceManagementConnection((uint)IpFam.v4(IPAddress.Loopback), (ushort)DeviceEP.PortNumber);
+      CDeviceManagementConnection packed = new CDeviceManagementConnection((uint)IPAddress.Loopback.Address, (ushort)DeviceEP.PortNumber);
       CDeviceManagementConnection plain = new CDeviceManagementConnection();
       plain.SetIPAddressAndPort("127.0.0.1", DeviceEP.PortNumber.ToString());
       CDeviceManagementConnection local = new CDeviceManagementConnection(IPAddress.Loopback);
