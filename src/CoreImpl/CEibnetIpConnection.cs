@@ -53,7 +53,6 @@ namespace Knx.EibnetIp.CoreImpl
         }
     }
     private TestModeTypes _testMode;
-    private byte _lastError;
     
     #region Native Events
 
@@ -258,8 +257,7 @@ namespace Knx.EibnetIp.CoreImpl
     
     public static IPAddress GetDefaultLocalIpAddress()
     {
-      bool b = KnxAux.Is95NT();
-      if (b)
+      if (KnxAux.Is95NT())
       {
         IPHostEntry hostEntry = Dns.Resolve("");
         foreach (IPAddress hostAddress in hostEntry.AddressList)
@@ -1286,7 +1284,6 @@ namespace Knx.EibnetIp.CoreImpl
           // compared.
           case SvcType.ServiceTypeDeviceConfigurationAck:
             Log.InfoLog("(DataReceiveThread) Received device configuration ACK");
-            CDeviceConfigurationAckBody devConfAckBody = (CDeviceConfigurationAckBody)msg.Body;
             m_ServiceAckEvent.Set();
             break;
         }

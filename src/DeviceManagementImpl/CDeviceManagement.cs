@@ -97,8 +97,6 @@ namespace Knx.EibnetIp.DeviceManagementImpl
             KnxPropertyId PID_Type = KnxPropertyId.PID_ADDITIONAL_INDIVIDUAL_ADDRESSES;
             
             DevicePropertyInfo PropertyInfo = DevicePropertyInfoProvider.GetInfo(IType, PID_Type);
-            PropertyData pd = new PropertyData();
-            pd.Info = PropertyInfo;
             // If the property is not in the table, the method returns null without touching the
             // device.
             if (PropertyInfo != null)
@@ -131,7 +129,6 @@ namespace Knx.EibnetIp.DeviceManagementImpl
                         // 0x1105.
                         ret[i].Address = Convert.ToUInt16(Convert.ToUInt16(cemi_addr.PropertyData[0]) * 256 + Convert.ToUInt16(cemi_addr.PropertyData[1]));
                     }
-                    pd.Data = result_num_addr;
                 }
             }
             return ret;
