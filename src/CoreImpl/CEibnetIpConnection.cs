@@ -424,13 +424,13 @@ namespace Knx.EibnetIp.CoreImpl
               m_localDataEP = new CIpv4Hpai(((IPEndPoint)m_localDataSocket.LocalEndPoint).Address, ((IPEndPoint)m_localDataSocket.LocalEndPoint).Port);
             if (m_localConfigEP.IpAddress.Equals(System.Net.IPAddress.Parse("0.0.0.0")))
             {
-              m_localConfigEP.IpAddress = EibnetIp.CoreImpl.CEibnetIpConnection.GetDefaultLocalIpAddress();
+              m_localConfigEP.IpAddress = GetDefaultLocalIpAddress();
             }
             if (!this.m_bNatMode)
             {
               if (m_localDataEP.IpAddress.Equals(System.Net.IPAddress.Parse("0.0.0.0")))
               {
-                m_localDataEP.IpAddress = EibnetIp.CoreImpl.CEibnetIpConnection.GetDefaultLocalIpAddress();
+                m_localDataEP.IpAddress = GetDefaultLocalIpAddress();
               }
             }
             else
@@ -811,9 +811,9 @@ namespace Knx.EibnetIp.CoreImpl
     /// Handles control-channel services, but only from the address the config socket was connected
     /// to; datagrams from any other address are logged and dropped.
     /// </summary>
-    private void ProcessReceivedDataOfTypeConfig(int nReceived, byte[] rawbuffer, EndPoint ep, CEibnetIpMsg msg)
+    private void ProcessReceivedDataOfTypeConfig(int nReceived, byte[] rawbuffer, IPEndPoint ep, CEibnetIpMsg msg)
     {
-      if(((IPEndPoint)ep).Address.Equals(m_remoteConfigIPEP.Address))
+      if(ep.Address.Equals(m_remoteConfigIPEP.Address))
       {
         CEibnetIpMsgHeader10 header = (CEibnetIpMsgHeader10)msg.Header;
         CConnectResponseBody cresponse;
@@ -834,7 +834,7 @@ namespace Knx.EibnetIp.CoreImpl
               if (OnConnectResponse != null)
               {
                 cresp = new CConnectResponse(msg.ToProtocolRep());
-                OnConnectResponse(this, (IPEndPoint)ep, cresp);
+                OnConnectResponse(this, ep, cresp);
               }
               
               m_LastConnectResponseBody = cresponse;
@@ -848,7 +848,7 @@ namespace Knx.EibnetIp.CoreImpl
                     if(cresponse.DataEndpoint.IpAddress.Equals(IPAddress.Parse("0.0.0.0")))
                     {
                       bPortAssigned = true;
-                      m_remoteDataEP = new CIpv4Hpai(((IPEndPoint)ep).Address, ((IPEndPoint)ep).Port);
+                      m_remoteDataEP = new CIpv4Hpai(ep.Address, ep.Port);
                     }
                     else
                       m_remoteDataEP = new CIpv4Hpai(cresponse.DataEndpoint.IpAddress, cresponse.DataEndpoint.PortNumber);
@@ -888,7 +888,7 @@ namespace Knx.EibnetIp.CoreImpl
           if (OnConnectionstateResponse != null)
           {
             cstateresp = new CConnectionStateResponse(msg.ToProtocolRep());
-            OnConnectionstateResponse(this, (IPEndPoint)ep, cstateresp);
+            OnConnectionstateResponse(this, ep, cstateresp);
           }
           
           // A response counts as a heartbeat only with the current channel id and no error. A
@@ -966,7 +966,7 @@ namespace Knx.EibnetIp.CoreImpl
       }
       else
       {
-        Log.ErrorLog("(ConfigReceiveThread) Received from unconnected endpoint: " + KnxAux.GetEndpointString((IPEndPoint)ep));
+        Log.ErrorLog("(ConfigReceiveThread) Received from unconnected endpoint: " + KnxAux.GetEndpointString(ep));
       }
     }
     #endregion
@@ -1088,9 +1088,9 @@ namespace Knx.EibnetIp.CoreImpl
     #endregion
 
     #region ProcessReceivedDataOfTypeData
-    private void ProcessReceivedDataOfTypeData(int nReceived, byte[] rawbuffer, EndPoint ep, CEibnetIpMsg msg)
+    private void ProcessReceivedDataOfTypeData(int nReceived, byte[] rawbuffer, IPEndPoint ep, CEibnetIpMsg msg)
     {
-      if(((IPEndPoint)ep).Address.Equals(m_remoteDataIPEP.Address))
+      if(ep.Address.Equals(m_remoteDataIPEP.Address))
       {
         CEibnetIpMsgHeader10 header = (CEibnetIpMsgHeader10)msg.Header;
 
@@ -1142,8 +1142,8 @@ namespace Knx.EibnetIp.CoreImpl
             if(bAck)
             {
               CTunnelingRequest tunnelreq = new CTunnelingRequest();
-              tunnelreq.Header = (CEibnetIpMsgHeader10)msg.Header;
-              tunnelreq.Body = (CTunnelingRequestBody)msg.Body;
+              tunnelreq.Header = header;
+              tunnelreq.Body = tunnelreqbody;
               CTunnelingAck tack = new CTunnelingAck(tunnelreq);
 
               // send ACK service
@@ -1244,8 +1244,8 @@ namespace Knx.EibnetIp.CoreImpl
             if(bAck)
             {
               CDeviceConfigurationRequest devConfReq = new CDeviceConfigurationRequest();
-              devConfReq.Header = (CEibnetIpMsgHeader10)msg.Header;
-              devConfReq.Body = (CDeviceConfigurationRequestBody)msg.Body;
+              devConfReq.Header = header;
+              devConfReq.Body = devConfReqBody;
               CDeviceConfigurationAck devConfReqAck = new CDeviceConfigurationAck(devConfReq);
 
               // send ACK service
