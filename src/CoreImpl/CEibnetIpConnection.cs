@@ -262,13 +262,13 @@ namespace Knx.EibnetIp.CoreImpl
         IPHostEntry hostEntry = Dns.Resolve("");
         foreach (IPAddress hostAddress in hostEntry.AddressList)
         {
-          if ((!hostAddress.Equals(System.Net.IPAddress.Parse("0.0.0.0"))) &&
-             (!hostAddress.Equals(System.Net.IPAddress.Parse("127.0.0.1"))))
+          if ((!hostAddress.Equals(IPAddress.Any)) &&
+             (!hostAddress.Equals(IPAddress.Loopback)))
           {
             return hostAddress;
           }
         }
-        return System.Net.IPAddress.Parse("127.0.0.1");
+        return IPAddress.Loopback;
       }
       Load();
       bool nextOneFound = true;
@@ -277,14 +277,14 @@ namespace Knx.EibnetIp.CoreImpl
       while (nextOneFound)
       {
         IPAddress ipAddr = IPAddress.Parse(addr);
-        if ((!ipAddr.Equals(System.Net.IPAddress.Parse("0.0.0.0")))
-          && (!ipAddr.Equals(System.Net.IPAddress.Parse("127.0.0.1"))))
+        if ((!ipAddr.Equals(IPAddress.Any))
+          && (!ipAddr.Equals(IPAddress.Loopback)))
         {
           return IPAddress.Parse(addr);
         }
         FindNext(out addr, out name, out nextOneFound);
       }
-      return System.Net.IPAddress.Parse("127.0.0.1");
+      return IPAddress.Loopback;
     }
 #endregion
 
@@ -422,13 +422,13 @@ namespace Knx.EibnetIp.CoreImpl
             m_localConfigEP = new CIpv4Hpai(((IPEndPoint)m_localConfigSocket.LocalEndPoint).Address, ((IPEndPoint)m_localConfigSocket.LocalEndPoint).Port);
             if (!this.m_bNatMode)
               m_localDataEP = new CIpv4Hpai(((IPEndPoint)m_localDataSocket.LocalEndPoint).Address, ((IPEndPoint)m_localDataSocket.LocalEndPoint).Port);
-            if (m_localConfigEP.IpAddress.Equals(System.Net.IPAddress.Parse("0.0.0.0")))
+            if (m_localConfigEP.IpAddress.Equals(IPAddress.Any))
             {
               m_localConfigEP.IpAddress = GetDefaultLocalIpAddress();
             }
             if (!this.m_bNatMode)
             {
-              if (m_localDataEP.IpAddress.Equals(System.Net.IPAddress.Parse("0.0.0.0")))
+              if (m_localDataEP.IpAddress.Equals(IPAddress.Any))
               {
                 m_localDataEP.IpAddress = GetDefaultLocalIpAddress();
               }
@@ -777,12 +777,12 @@ namespace Knx.EibnetIp.CoreImpl
             }
           }
         }
-        catch (SocketException SocketError)
+        catch (SocketException socketException)
         {
-          Log.InfoLog("ConfigReceiveThread aborted: socket error " + SocketError.ErrorCode);
-          // 10035 is WSAEWOULDBLOCK: the socket fell back to non-blocking mode, so it is forced
-          // back to blocking and the receive is retried.
-          if(SocketError.ErrorCode == 10035)
+          Log.InfoLog("ConfigReceiveThread aborted: socket error " + socketException.ErrorCode);
+          // WouldBlock means that the socket fell back to non-blocking mode, so it is forced back
+          // to blocking and the receive is retried.
+          if(socketException.ErrorCode == (int)SocketError.WouldBlock)
           {
             m_localConfigSocket.Blocking = true;
           }
@@ -845,7 +845,7 @@ namespace Knx.EibnetIp.CoreImpl
                  if((cresponse.Status == 0)&&(cresponse.ResponseData.ConnectionType == ConnectionType))
                  {
                     bPortAssigned = false;
-                    if(cresponse.DataEndpoint.IpAddress.Equals(IPAddress.Parse("0.0.0.0")))
+                    if(cresponse.DataEndpoint.IpAddress.Equals(IPAddress.Any))
                     {
                       bPortAssigned = true;
                       m_remoteDataEP = new CIpv4Hpai(ep.Address, ep.Port);
@@ -1065,10 +1065,10 @@ namespace Knx.EibnetIp.CoreImpl
 					Log.InfoLog("DataReceiveThread aborted");
           break;
 				}
-        catch(SocketException SocketError)
+        catch(SocketException socketException)
         {
-          Log.InfoLog("DataReceiveThread aborted: socket error " + SocketError.ErrorCode);
-          if(SocketError.ErrorCode == 10035)
+          Log.InfoLog("DataReceiveThread aborted: socket error " + socketException.ErrorCode);
+          if(socketException.ErrorCode == (int)SocketError.WouldBlock)
           {
             m_localDataSocket.Blocking = true;
           }

@@ -104,7 +104,7 @@ namespace Knx.EibnetIp.DeviceManagementImpl
         public byte[] ReadProperty(byte byPropertyId, int nNumberOfElements, int nStartIndex)
         {
             // Object type 11 is the default used by all the short overloads in this class.
-            return ReadProperty(11, byPropertyId, nNumberOfElements, nStartIndex);
+            return ReadProperty((ushort)KnxInterfaceObjectType.EibnetIpParameterObject, byPropertyId, nNumberOfElements, nStartIndex);
         }
 
         /// <summary>
@@ -115,7 +115,7 @@ namespace Knx.EibnetIp.DeviceManagementImpl
         {
             try
             {
-                cEmiTelegram Telegram = new cEmiTelegram(ReadProperty(11, byPropertyId, nNumberOfElements, nStartIndex));
+                cEmiTelegram Telegram = new cEmiTelegram(ReadProperty((ushort)KnxInterfaceObjectType.EibnetIpParameterObject, byPropertyId, nNumberOfElements, nStartIndex));
                 return Telegram.PropertyData;
             }
             catch (Exception)
@@ -242,22 +242,22 @@ namespace Knx.EibnetIp.DeviceManagementImpl
 
         public cEmiTelegram WriteProperty(byte byPropertyId, int nNumberOfElements, int nStartIndex, byte[] aData)
         {
-            return WriteProperty(11, byPropertyId, nNumberOfElements, nStartIndex, aData);
+            return WriteProperty((ushort)KnxInterfaceObjectType.EibnetIpParameterObject, byPropertyId, nNumberOfElements, nStartIndex, aData);
         }
 
         public cEmiTelegram WriteProperty(byte byPropertyId, int nNumberOfElements, int nStartIndex, byte nData)
         {
-            return WriteProperty(11, byPropertyId, nNumberOfElements, nStartIndex, nData);
+            return WriteProperty((ushort)KnxInterfaceObjectType.EibnetIpParameterObject, byPropertyId, nNumberOfElements, nStartIndex, nData);
         }
 
         public cEmiTelegram WriteProperty(byte byPropertyId, int nNumberOfElements, int nStartIndex, ushort nData)
         {
-            return WriteProperty(11, byPropertyId, nNumberOfElements, nStartIndex, nData);
+            return WriteProperty((ushort)KnxInterfaceObjectType.EibnetIpParameterObject, byPropertyId, nNumberOfElements, nStartIndex, nData);
         }
 
         public cEmiTelegram WriteProperty(byte byPropertyId, int nNumberOfElements, int nStartIndex, ulong nData)
         {
-            return WriteProperty(11, byPropertyId, nNumberOfElements, nStartIndex, nData);
+            return WriteProperty((ushort)KnxInterfaceObjectType.EibnetIpParameterObject, byPropertyId, nNumberOfElements, nStartIndex, nData);
         }
 
         /// <summary>
