@@ -706,7 +706,7 @@ namespace Knx.EibnetIp.CoreImpl
     }
     #endregion
 
-    #region CloseDicennectedSockets
+    #region CloseSockets
     private void CloseSockets()
     {
       if(m_localConfigSocket != null)
